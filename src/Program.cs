@@ -436,7 +436,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                             return;
                         }
                         //deriveList is already updated in above SystemManager.Instance.NotifyCoreStatus(); line
-                        extractedFiles = new JsonBuilder().GetFilesForProviders();
+                        extractedFiles = new JsonBuilder(_maxJsonSize).GetFilesForProviders();
                     }
                     catch (Exception e)
                     {

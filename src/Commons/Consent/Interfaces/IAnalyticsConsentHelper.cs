@@ -1,0 +1,7 @@
+namespace IXVEVO.TouchpointAnalyticsClient.Commons.Consent.Interfaces
+{
+    public interface IAnalyticsConsentHelper
+    {
+        string Name { get; }
+    }
+}

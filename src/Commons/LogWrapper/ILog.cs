@@ -1,0 +1,6 @@
+namespace IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper
+{
+    public interface ILog : log4net.ILog
+    {
+    }
+}
