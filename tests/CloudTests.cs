@@ -38,7 +38,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Assert.Equal(0, Run());
             Assert.True(HasEvent(WindowsEventCodes.NO_DATA_COLLECTED));
             Assert.Null(GetValue(@"SOFTWARE\IXVEVO\Privacy\Consents", "TouchpointAnalytics"));
-            Assert.False(Directory.Exists(store) && Directory.EnumerateFiles(store).Any());
+            Assert.Empty(Directory.GetFiles(store));
         }
 
         [Fact]
@@ -50,7 +50,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
 
             Assert.Equal(0, Run());
             Assert.True(HasEvent(WindowsEventCodes.NO_FILE_TO_UPLOAD));
-            Assert.False(Directory.Exists(store) && Directory.EnumerateFiles(store).Any());
+            Assert.Empty(Directory.GetFiles(store));
         }
 
         [Theory]
@@ -66,7 +66,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
 
             string store = StartCloud();
             Assert.Equal(nextExitCode, Run());
-            Assert.False(Directory.Exists(store) && Directory.EnumerateFiles(store).Any());
+            Assert.Empty(Directory.GetFiles(store));
         }
 
         [Fact]

@@ -102,7 +102,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         }
 
         // The cloud stand-in on a free port of 127.0.0.1, with cloud.url pointing at it; returns its store.
-        protected string StartCloud(string intervention = "NONE", string config = "")
+        protected string StartCloud(string intervention = "NONE")
         {
             var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
             listener.Start();
@@ -110,7 +110,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             listener.Stop();
             string store = Path.Combine(TempPath, "store");
             Stub(() => Connects(port), "cloud.py", "--port " + port + " --store " + store + " --intervention " + intervention);
-            Config("[cloud]\nurl = http://127.0.0.1:" + port + "\n" + config);
+            Config("[cloud]\nurl = http://127.0.0.1:" + port + "\n");
             return store;
         }
 

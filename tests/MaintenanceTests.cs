@@ -11,6 +11,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
     {
         private const string AgentPath = @"SOFTWARE\MellaDor\IXVEVO Touchpoint Manager\Agent";
         private const string ProductCode = "{12345678-9ABC-DEF0-1234-56789ABCDEF0}";
+        private const string TmUpgradeCode = "{0874E0A0-E65C-4A28-9B61-BD5AE08BAABA}";
         private const string SmartSupportPath = @"SOFTWARE\IXVEVO\SmartSupport";
         private const string PipePath = "/tmp/CoreFxPipe_TouchpointAnalyticsService";
 
@@ -66,7 +67,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             string uninstallKey = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\";
             if (installedByMsi)
             {
-                SetValue(@"SOFTWARE\Classes\Installer\UpgradeCodes\0A0E4780C56E82A4B916DBA50EB8AAAB", "87654321CBA90FED21436587A9CBED0F", "");
+                RegisterProduct();
                 uninstallKey += ProductCode;
             }
             else
@@ -92,9 +93,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         [Fact]
         public void ProductCodeIsFoundFromPackedUpgradeCode()
         {
-            Assert.Equal(string.Empty, TaInstallerUtils.GetProductcodefromUpgradecode("{0874E0A0-E65C-4A28-9B61-BD5AE08BAABA}"));
+            Assert.Equal(string.Empty, TaInstallerUtils.GetProductcodefromUpgradecode(TmUpgradeCode));
+            RegisterProduct();
+            Assert.Equal(ProductCode, TaInstallerUtils.GetProductcodefromUpgradecode(TmUpgradeCode));
+        }
+
+        // The installer keeps ProductCode under the packed form of TmUpgradeCode, itself packed.
+        private static void RegisterProduct()
+        {
             SetValue(@"SOFTWARE\Classes\Installer\UpgradeCodes\0A0E4780C56E82A4B916DBA50EB8AAAB", "87654321CBA90FED21436587A9CBED0F", "");
-            Assert.Equal(ProductCode, TaInstallerUtils.GetProductcodefromUpgradecode("{0874E0A0-E65C-4A28-9B61-BD5AE08BAABA}"));
         }
 
         [Fact]
