@@ -543,8 +543,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                 }
                 else
                 {
-                    TMUninstallregkey = Environment.Is64BitOperatingSystem ? "SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + UpgradeCode
-                        : ("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + UpgradeCode);
+                    // IsTMMSIInstalled found the key in the native view, which is GetRegValue's view.
+                    TMUninstallregkey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + UpgradeCode;
                 }
                 string AgentPath = "SOFTWARE\\MellaDor\\IXVEVO Touchpoint Manager\\Agent";
                 string TMRootPath = "SOFTWARE\\Policies\\MellaDor\\IXVEVO Touchpoint Manager";

@@ -64,17 +64,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         [InlineData(false)]
         public void DaasEnrollmentIsRepaired(bool installedByMsi)
         {
-            string uninstallKey = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\";
+            // Installed by MSI: found through the upgrade code, in the 32-bit node; else in the native view.
+            string uninstallKey = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + ProductCode;
             if (installedByMsi)
-            {
                 RegisterProduct();
-                uninstallKey += ProductCode;
-            }
             else
-            {
-                SetValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{24CB35EB-F445-4061-8C3A-67D5631996C5}", "DisplayName", "TM");
-                uninstallKey += "{24CB35EB-F445-4061-8C3A-67D5631996C5}";
-            }
+                uninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{24CB35EB-F445-4061-8C3A-67D5631996C5}";
             SetValue(uninstallKey, "DisplayVersion", "1.5");
             Config("[TPMKeys]\nForceTPMHwKey=true\nNewTPMBuildVersion=2.0\n[TPMRecoverKeys]\nNewTPMBuildVersion=1.5\n");
             SetValue(AgentPath, "HwIdEnrollment", "false");
