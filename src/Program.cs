@@ -215,7 +215,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             {
                 // OpenSubKey returns null for a missing key. The resulting exception is caught and
                 // reported as false, so the key is never created here.
-                Registry.LocalMachine.OpenSubKey(RegPath, true).SetValue(RegKey, RegValue , registryValueKind);
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RegPath, true))
+                {
+                    key.SetValue(RegKey, RegValue , registryValueKind);
+                }
                 flgSetReg = true;
             }
             catch (Exception ex)
@@ -601,53 +604,54 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                     try
                     {
                         int serviceOpsTimeOut = 120000; // 120 seconds
-                        ServiceController agentService = new ServiceController("hpLHAgent");
-                        ServiceController watchDogService = new ServiceController("hpLHWatchdog");
-                        int millisec1 = Environment.TickCount;
-                        TimeSpan timeout = TimeSpan.FromMilliseconds(serviceOpsTimeOut);
-                        // stop hpLHAgent if it is running
-                        if (agentService.Status == ServiceControllerStatus.Running)
+                        using (ServiceController agentService = new ServiceController("hpLHAgent"))
+                        using (ServiceController watchDogService = new ServiceController("hpLHWatchdog"))
                         {
-                            agentService.Stop();
-                            agentService.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                            int millisec1 = Environment.TickCount;
+                            TimeSpan timeout = TimeSpan.FromMilliseconds(serviceOpsTimeOut);
+                            // stop hpLHAgent if it is running
+                            if (agentService.Status == ServiceControllerStatus.Running)
+                            {
+                                agentService.Stop();
+                                agentService.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
 
+                            }
+                            int millisec2 = Environment.TickCount;
+
+                            // The second wait gets whatever is left of the 120000 ms budget after the
+                            // stop. If the stop took 30000 ms, the start may wait 90000 ms, so
+                            // stopping and starting the agent service together never wait much past
+                            // 120 seconds.
+                            timeout = TimeSpan.FromMilliseconds(serviceOpsTimeOut - (millisec2 - millisec1));
+
+                            // start hpLHAgent if it is not in running state
+                            if (agentService.Status == ServiceControllerStatus.Stopped)
+                            {
+                                agentService.Start();
+                                agentService.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                            }
+                            // stop hpLHWatchdog if it is running
+                            millisec1 = Environment.TickCount;
+                            timeout = TimeSpan.FromMilliseconds(serviceOpsTimeOut);
+
+                            if (watchDogService.Status == ServiceControllerStatus.Running)
+                            {
+                                watchDogService.Stop();
+                                watchDogService.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                            }
+                            // start hpLHWatchdog if it is not in running state
+                            millisec2 = Environment.TickCount;
+                            // This recomputes the remaining budget for the watchdog start in the same
+                            // way. The budget was reset at the watchdog stop, so each service gets its
+                            // own 120 second window.
+                            timeout = TimeSpan.FromMilliseconds(serviceOpsTimeOut - (millisec2 - millisec1));
+
+                            if (watchDogService.Status == ServiceControllerStatus.Stopped)
+                            {
+                                watchDogService.Start();
+                                watchDogService.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                            }
                         }
-                        int millisec2 = Environment.TickCount;
-
-                        // The second wait gets whatever is left of the 120000 ms budget after the
-                        // stop. If the stop took 30000 ms, the start may wait 90000 ms, so
-                        // stopping and starting the agent service together never wait much past
-                        // 120 seconds.
-                        timeout = TimeSpan.FromMilliseconds(serviceOpsTimeOut - (millisec2 - millisec1));
-
-                        // start hpLHAgent if it is not in running state
-                        if (agentService.Status == ServiceControllerStatus.Stopped)
-                        {
-                            agentService.Start();
-                            agentService.WaitForStatus(ServiceControllerStatus.Running, timeout);
-                        }
-                        // stop hpLHWatchdog if it is running
-                        millisec1 = Environment.TickCount;
-                        timeout = TimeSpan.FromMilliseconds(serviceOpsTimeOut);
-
-                        if (watchDogService.Status == ServiceControllerStatus.Running)
-                        {
-                            watchDogService.Stop();
-                            watchDogService.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                        }
-                        // start hpLHWatchdog if it is not in running state
-                        millisec2 = Environment.TickCount;
-                        // This recomputes the remaining budget for the watchdog start in the same
-                        // way. The budget was reset at the watchdog stop, so each service gets its
-                        // own 120 second window.
-                        timeout = TimeSpan.FromMilliseconds(serviceOpsTimeOut - (millisec2 - millisec1));
-
-                        if (watchDogService.Status == ServiceControllerStatus.Stopped)
-                        {
-                            watchDogService.Start();
-                            watchDogService.WaitForStatus(ServiceControllerStatus.Running, timeout);
-                        }
-
 
                     }
                     catch (Exception ex) {
