@@ -202,8 +202,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             }
             catch (Exception ex)
             {
-                string msg = "Exception happened while fetching registry key";
-                LOG.Warn(msg, ex);
+                LOG.Warn("Exception happened while fetching registry key", ex);
             }
             return RegValue;
         }
@@ -223,8 +222,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             }
             catch (Exception ex)
             {
-                string msg = "Exception happened while setting registry key";
-                LOG.Warn(msg, ex);
+                LOG.Warn("Exception happened while setting registry key", ex);
             }
             return flgSetReg;
         }
@@ -364,8 +362,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                     // default (2 * 1024 * 1024 = 2097152 bytes) stays.
                     if (IXVEVO.TouchpointAnalyticsClient.Commons.Test.TestingProperties.Instance.MaxJsonSize.HasValue)
                     {
-                        if (IXVEVO.TouchpointAnalyticsClient.Commons.Test.TestingProperties.Instance.MaxJsonSize.HasValue)
-                            _maxJsonSize = IXVEVO.TouchpointAnalyticsClient.Commons.Test.TestingProperties.Instance.MaxJsonSize.Value;
+                        _maxJsonSize = IXVEVO.TouchpointAnalyticsClient.Commons.Test.TestingProperties.Instance.MaxJsonSize.Value;
                     }
                 }
 
@@ -742,8 +739,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             }
             catch(Exception ex)
             {
-                var message = $"Exception in ShrinkTALogs: {ex.Message}";
-                LOG.Warn(message);
+                LOG.Warn($"Exception in ShrinkTALogs: {ex.Message}");
             }
 
         }
