@@ -6,6 +6,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Core.Objects;
 using Xunit;
+using ExitCode = IXVEVO.TouchpointAnalyticsClient.Core.TouchpointAnalyticsClientApplication.ExitCode;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Tests
 {
@@ -20,7 +21,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             GiveConsent();
             Write(Path.Combine(DataPath, "TestingProperties.ini"), "[Testing]\nJsonRetention=" + jsonRetention + "\n");
 
-            Assert.Equal(0, Run());
+            Assert.Equal(ExitCode.SUCCESS, Run());
             Assert.Contains(Environment.MachineName, File.ReadAllText(Directory.GetFiles(store, "SystemInfo_*.json").Single()));
             Assert.Contains("\"totalSize\"", File.ReadAllText(Directory.GetFiles(store, "Storage_*.json").Single()));
             Assert.Equal(jsonRetention ? 2 : 0, Directory.GetFiles(TouchpointAnalyticsClientConstants.JsonFolderPath).Length);
@@ -35,7 +36,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             if (privacyAppRemoved)
                 GiveConsent(privacyAppInstalled: false);
 
-            Assert.Equal(0, Run());
+            Assert.Equal(ExitCode.SUCCESS, Run());
             Assert.True(HasEvent(WindowsEventCodes.NO_DATA_COLLECTED));
             Assert.Null(GetValue(@"SOFTWARE\IXVEVO\Privacy\Consents", "TouchpointAnalytics"));
             Assert.Empty(Directory.GetFiles(store));
@@ -48,16 +49,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             GiveConsent();
             Write(Path.Combine(DataPath, "TestingProperties.ini"), "[Testing]\nTestMode=True\nMaxJsonSize=10\n");
 
-            Assert.Equal(0, Run());
+            Assert.Equal(ExitCode.SUCCESS, Run());
             Assert.True(HasEvent(WindowsEventCodes.NO_FILE_TO_UPLOAD));
             Assert.Empty(Directory.GetFiles(store));
         }
 
         [Theory]
-        [InlineData("DISABLE_UPLOADS", 0, 0)]
-        [InlineData("PERMANENT_UNINSTALL", 7, 1)]
-        [InlineData("CONTROLLED_PERMANENT_UNINSTALL", 6, 1)]
-        public void CloudInterventionIsObeyedAndKept(string intervention, int exitCode, int nextExitCode)
+        [InlineData("DISABLE_UPLOADS", ExitCode.SUCCESS, ExitCode.SUCCESS)]
+        [InlineData("PERMANENT_UNINSTALL", ExitCode.DISABLED_BY_CONFIGURATION, ExitCode.DISABLED)]
+        [InlineData("CONTROLLED_PERMANENT_UNINSTALL", ExitCode.UNABLE_TO_UNINSTALL, ExitCode.DISABLED)]
+        public void CloudInterventionIsObeyedAndKept(string intervention, ExitCode exitCode, ExitCode nextExitCode)
         {
             StartCloud(intervention);
             GiveConsent();
@@ -74,7 +75,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         {
             GiveConsent();
 
-            Assert.Equal(0, Run());
+            Assert.Equal(ExitCode.SUCCESS, Run());
             Assert.Contains("Error while execution the cloud manager authentication process", Log);
             Assert.True(HasEvent(WindowsEventCodes.DATA_COLLECTION_REMOTE_NONI_ACCESS_ERROR));
         }

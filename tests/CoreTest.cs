@@ -8,6 +8,7 @@ using System.Threading;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using Microsoft.Win32;
+using ExitCode = IXVEVO.TouchpointAnalyticsClient.Core.TouchpointAnalyticsClientApplication.ExitCode;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Tests
 {
@@ -48,14 +49,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             return Events.Contains("InstanceID: " + (int)code + "\n");
         }
 
-        protected int Run(string program = "TouchpointAnalyticsClient.Tests.exe", string user = null)
+        protected ExitCode Run(string program = "TouchpointAnalyticsClient.Tests.exe", string user = null)
         {
             var start = new ProcessStartInfo(user == null ? "mono" : "runuser", (user == null ? "" : "-u " + user + " -- mono ") + program) { UseShellExecute = false, WorkingDirectory = BinPath };
             start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + TempPath;
             using (Process process = Process.Start(start))
             {
                 process.WaitForExit();
-                return process.ExitCode;
+                return (ExitCode)process.ExitCode;
             }
         }
 

@@ -4,6 +4,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Helper;
 using Microsoft.Win32;
 using Xunit;
+using ExitCode = IXVEVO.TouchpointAnalyticsClient.Core.TouchpointAnalyticsClientApplication.ExitCode;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Tests
 {
@@ -21,7 +22,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             File.WriteAllText(Path.Combine(TempPath, TouchpointAnalyticsClientConstants.InstallerExeName), "MZ");
             SetValue(TouchpointAnalyticsClientConstants.RegistryPath, "InstallerPath", TempPath);
 
-            Assert.Equal(0, Run());
+            Assert.Equal(ExitCode.SUCCESS, Run());
             Assert.Contains("Installer/Updater EXE is not signed", Log);
             Assert.Contains("Core.Program: Installer/Updater EXE is not signed", Events);
             Assert.Contains("Finishing", Log);
@@ -39,7 +40,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Config("[general]\nisShuttingDown=true\n");
             GiveConsent();
 
-            Assert.Equal(0, Run());
+            Assert.Equal(ExitCode.SUCCESS, Run());
             Assert.Contains(logged, Log);
         }
 
@@ -53,7 +54,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Write(sourceExists ? source : localCopy, "[SmartSupport]\nenabled=1\nendpoint=support\n");
             Config("[SmartSupport]\nconfigSource=" + source + "\n");
 
-            Assert.Equal(0, Run());
+            Assert.Equal(ExitCode.SUCCESS, Run());
             Assert.Equal("1", GetValue(SmartSupportPath, "enabled"));
             Assert.Equal("support", GetValue(SmartSupportPath, "endpoint"));
             Assert.True(File.Exists(localCopy));
@@ -78,7 +79,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             SetValue(@"SOFTWARE\Policies\MellaDor\IXVEVO Touchpoint Manager", "deviceID", "device");
             Write(TouchpointAnalyticsClientConstants.DaaSCommonDataFolderPath, "{}");
 
-            Assert.Equal(0, Run());
+            Assert.Equal(ExitCode.SUCCESS, Run());
             Assert.Equal("True", GetValue(AgentPath, "HwIdEnrollment"));
             Assert.Equal("True", GetValue(AgentPath, "DeviceEnrolled"));
             Assert.Equal(0, GetValue(AgentPath, "PersistedRetryCount"));
@@ -103,7 +104,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         public void ProcessPriorityComesFromConfig()
         {
             Config("[ProviderThrottle]\ntaCoreProcessPriority=Idle\n");
-            Assert.Equal(0, Run());
+            Assert.Equal(ExitCode.SUCCESS, Run());
             Assert.Contains("CoreProcessPriority set in config.Set ProcessPriority of core is 'Idle'", Log);
         }
 
@@ -118,7 +119,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
                 File.SetLastWriteTime(file, System.DateTime.Now.AddDays(i - 10));
             }
 
-            Assert.Equal(0, Run());
+            Assert.Equal(ExitCode.SUCCESS, Run());
             var logs = Directory.GetFiles(TouchpointAnalyticsClientConstants.ApplicationLogPath, "old*").Select(Path.GetFileName);
             Assert.Equal(new[] { "old3.log" }, logs);
         }

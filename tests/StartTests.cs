@@ -3,6 +3,7 @@ using System.IO;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using Xunit;
+using ExitCode = IXVEVO.TouchpointAnalyticsClient.Core.TouchpointAnalyticsClientApplication.ExitCode;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Tests
 {
@@ -11,7 +12,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         [Fact]
         public void UnsignedBuildStopsAtSelfValidation()
         {
-            Assert.Equal(4, Run("TouchpointAnalyticsClient.exe"));
+            Assert.Equal(ExitCode.SELF_VALIDATION_FAILED, Run("TouchpointAnalyticsClient.exe"));
             Assert.True(HasEvent(WindowsEventCodes.SELF_CHECK_REPORTED_ERROR));
             Assert.Contains("Starting IXVEVO Touchpoint Analytics Client", Log);
         }
@@ -25,7 +26,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             File.Copy(Path.Combine(BinPath, "TouchpointAnalyticsClient.exe"), Path.Combine(TempPath, "TouchpointAnalyticsClient.exe"));
             Process.Start("chmod", "-R a+rwx " + TempPath).WaitForExit();
 
-            Assert.Equal(2, Run(Path.Combine(TempPath, "TouchpointAnalyticsClient.exe"), "nobody"));
+            Assert.Equal(ExitCode.NOT_RUNNING_UNDER_SYSTEM, Run(Path.Combine(TempPath, "TouchpointAnalyticsClient.exe"), "nobody"));
             Assert.Contains("Not running under system account", Events);
         }
 
@@ -33,7 +34,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         public void CrashSwitchExitsBeforeAnythingElse()
         {
             Write(Path.Combine(DataPath, "TestingProperties.ini"), "[Testing]\nTestEnableCoreCriticalCrash=True\n");
-            Assert.Equal(1, Run());
+            Assert.Equal(ExitCode.DISABLED, Run());
             Assert.DoesNotContain("Starting", Log);
         }
 

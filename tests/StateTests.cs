@@ -3,6 +3,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Core.Objects;
 using Xunit;
+using ExitCode = IXVEVO.TouchpointAnalyticsClient.Core.TouchpointAnalyticsClientApplication.ExitCode;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Tests
 {
@@ -12,7 +13,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         public void DisabledApplicationHalts()
         {
             Write(TouchpointAnalyticsClientPropertiesIni.BackingFile, "[Application]\nEnabled=False\n");
-            Assert.Equal(1, Run());
+            Assert.Equal(ExitCode.DISABLED, Run());
             Assert.Contains("is Disabled", Log);
             Assert.True(HasEvent(WindowsEventCodes.APPLICATION_EXIT));
         }
@@ -23,7 +24,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             string v3Path = Path.Combine(Path.GetDirectoryName(DataPath), "Touchpoint Analytics Client V3");
             Write(Path.Combine(v3Path, "TouchpointAnalyticsClientState.ini"), "[State]\nApplicationEnabled=False\n");
 
-            Assert.Equal(1, Run());
+            Assert.Equal(ExitCode.DISABLED, Run());
             Assert.False(Directory.Exists(v3Path));
             Assert.Equal(HashStore.HashMatchingResult.DIGESTMATCHES, HashStore.Instance.Validate(TouchpointAnalyticsClientStateIni.BackingFile));
         }
